@@ -180,10 +180,10 @@ namespace FileEncryptor
 
                     {
                         var withBlock = source;
-                        int i = 0;
+                        long i = 0;
                         checked
                         {
-                            int loopTo = (int)(withBlock.Length - 1L);
+                            long loopTo = withBlock.Length - 1L;
                             for (i = 0; _block >= 0 ? i <= loopTo : i >= loopTo; i += _block)
                             {
                                 if ((i + _block) <= source.Length)
