@@ -179,11 +179,10 @@ namespace FileEncryptor
                     source = new FileStream(_fileFrom, FileMode.Open, FileAccess.Read);
 
                     {
-                        var withBlock = source;
                         long i = 0;
                         checked
                         {
-                            long loopTo = withBlock.Length - 1L;
+                            long loopTo = source.Length - 1L;
                             for (i = 0; _block >= 0 ? i <= loopTo : i >= loopTo; i += _block)
                             {
                                 if ((i + _block) <= source.Length)
@@ -194,7 +193,7 @@ namespace FileEncryptor
                                 else
                                 {
                                     PlainBytes = new Byte[(int)(source.Length % _block - 1L) + 1];
-                                    source.Read(PlainBytes, 0, (int)(withBlock.Length % _block));
+                                    source.Read(PlainBytes, 0, (int)(source.Length % _block));
                                 }
                                 stream.Write(PlainBytes, 0, PlainBytes.Length);
                                 if (lastpercent != Conversion.Int(unchecked((i + PlainBytes.Length) / (double)unchecked(source.Length) * 100.0)))
