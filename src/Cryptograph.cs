@@ -187,18 +187,18 @@ namespace FileEncryptor
                             {
                                 if ((i + _block) <= source.Length)
                                 {
-                                    PlainBytes = new Byte[_block - 1 + 1];
+                                    PlainBytes = new byte[_block];
                                     source.Read(PlainBytes, 0, _block);
                                 }
                                 else
                                 {
-                                    PlainBytes = new Byte[(int)(source.Length % _block - 1L) + 1];
+                                    PlainBytes = new byte[(int)(source.Length % _block)];
                                     source.Read(PlainBytes, 0, (int)(source.Length % _block));
                                 }
                                 stream.Write(PlainBytes, 0, PlainBytes.Length);
-                                if (lastpercent != Conversion.Int(unchecked((i + PlainBytes.Length) / (double)unchecked(source.Length) * 100.0)))
+                                if (lastpercent != Conversion.Int(unchecked((i + PlainBytes.Length) / (double)source.Length * 100.0)))
                                 {
-                                    lastpercent = (int)System.Math.Round(Conversion.Int(unchecked((i + PlainBytes.Length) / (double)unchecked(source.Length) * 100.0)));
+                                    lastpercent = (int)Conversion.Int(unchecked((i + PlainBytes.Length) / (double)source.Length * 100.0));
                                     if ((ProgressChangedEvent != null))
                                         ProgressChangedEvent(lastpercent);
                                 }
