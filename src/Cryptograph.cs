@@ -199,7 +199,7 @@ namespace FileEncryptor
                                 if (lastpercent != Conversion.Int(unchecked((i + PlainBytes.Length) / (double)source.Length * 100.0)))
                                 {
                                     lastpercent = (int)Conversion.Int(unchecked((i + PlainBytes.Length) / (double)source.Length * 100.0));
-                                    if ((ProgressChangedEvent != null))
+                                    if (ProgressChangedEvent != null)
                                         ProgressChangedEvent(lastpercent);
                                 }
                             }
@@ -209,7 +209,7 @@ namespace FileEncryptor
                     stream.Close();
                     source.Close();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     target.Close();
                     target = null;
@@ -218,12 +218,12 @@ namespace FileEncryptor
                         source.Close();
                     throw;
                 }
-                if ((CompletedEvent != null))
+                if (CompletedEvent != null)
                     CompletedEvent();
             }
             catch (Exception ex)
             {
-                if ((ExceptionEvent != null))
+                if (ExceptionEvent != null)
                     ExceptionEvent(ex.Message);
             }
             finally
